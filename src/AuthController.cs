@@ -9,7 +9,6 @@ using System.Security.Claims;
 using GalvaTia.Data;
 using GalvaTia.Data.Dto;
 using GalvaTia.Models.Domain;
-using GalvaTia.Migrations;
 using Azure.Communication.Email;
 using System;
 using Azure;

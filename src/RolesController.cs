@@ -1,9 +1,6 @@
 using GalvaTia.Data;
-using GalvaTia.Models.Constants;
 using GalvaTia.Models.Domain;
-using GalvaTia.Models.DTO.Accounts;
 using GalvaTia.Models.DTO.Roles;
-using GalvaTia.Repositories.Interfaces;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;

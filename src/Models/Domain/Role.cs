@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Identity;
+
+namespace GalvaTia.Models.Domain
+{
+    public class Role : IdentityRole
+    {
+    }
+}
