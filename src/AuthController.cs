@@ -99,7 +99,7 @@ namespace GalvaTia.Controllers
             }
 
 
-            var result = await _signInManager.PasswordSignInAsync(user, loginDto.password, false, true);
+            var result = await _signInManager.CheckPasswordSignInAsync(user, loginDto.password, true);
             if(result.Succeeded)
             {
                 await _userManager.ResetAccessFailedCountAsync(user);
@@ -119,7 +119,7 @@ namespace GalvaTia.Controllers
                 principal = new ClaimsPrincipal(new ClaimsIdentity(new[]
                 {new Claim(ClaimTypes.Name, user.Names),
                  new Claim(ClaimTypes.Email, user.Email),
-                 new Claim(ClaimTypes.Role, roles?.FirstOrDefault())
+                 new Claim(ClaimTypes.Role, roles?.FirstOrDefault() ?? "No Asignado")
                 }, "BearerToken"));
 
                 return SignIn(principal);
@@ -238,7 +238,7 @@ namespace GalvaTia.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest(ex.Message);
             }
 
         }
@@ -260,8 +260,9 @@ namespace GalvaTia.Controllers
                 user.LockoutEnabled = false;
                 user.Active = true;
 
-                await _userManager.UpdateAsync(user);
-                return Ok("Password Changed");
+                result = await _userManager.UpdateAsync(user);
+                if (result.Succeeded)
+                    return Ok("Password Changed");
             }
             return BadRequest(result.Errors);
         }

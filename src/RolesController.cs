@@ -12,6 +12,7 @@ namespace GalvaTia.Controllers
 {
     [Route("api/[controller]")]
     [ApiController]
+    [Authorize]
     public class RolesController : ControllerBase
     {
         private readonly DataContext _context;
@@ -71,7 +72,7 @@ namespace GalvaTia.Controllers
                 }
                 catch (Exception ex)
                 {
-                    return BadRequest(ex);
+                    return BadRequest(ex.Message);
                 }
             }
             return NoContent();
@@ -119,6 +120,7 @@ namespace GalvaTia.Controllers
                         var userRes = await _userManager.AddToRoleAsync(user, postRoleDto.RoleName);
                         if (!userRes.Succeeded)
                         {
+                            await _roleManager.DeleteAsync(role);
                             return BadRequest(userRes.Errors);
                         }
                     }
@@ -130,6 +132,7 @@ namespace GalvaTia.Controllers
                             var pClaim = claimExists.FirstOrDefault(x => x.Value == claim.value && x.Type == claim.type);
                             if (pClaim != null)
                             {
+                                await _roleManager.DeleteAsync(role);
                                 return BadRequest("Claim already exists");
                             }
                         }
@@ -160,7 +163,7 @@ namespace GalvaTia.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest(ex.Message);
 
             }
 

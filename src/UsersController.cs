@@ -34,6 +34,7 @@ namespace GalvaTia.Controllers
 
         // GET: api/Users
         [HttpGet]
+        [Authorize]
         public async Task<ActionResult<IEnumerable<GetUserResponse>>> GetUsers([FromQuery] string? queryString = null)
         {
             try
@@ -69,6 +70,8 @@ namespace GalvaTia.Controllers
                         Deleted = user.Deleted,
                         Active = user.Active,
                         UrlImage = image,
+                        CreatedAt = user.CreatedAt,
+                        UpdatedAt = user.UpdatedAt,
                         Lines = user.Lines?.Select(x => x.Name).ToList()
                     };
                     
@@ -89,11 +92,12 @@ namespace GalvaTia.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest(ex.Message);
             }
         }
 
         [HttpGet("{id}")]
+        [Authorize]
         public async Task<ActionResult<User>> GetUser(string id)
         {
             var userDTO = _context.Users.Where(x => x.Id == id).Include(x => x.Lines).FirstOrDefault();
@@ -184,6 +188,7 @@ namespace GalvaTia.Controllers
                 findUser.Names = user.Names;
                 findUser.NormalizedUserName = user.Email!.ToLowerInvariant();
                 findUser.Email = user.Email;
+                findUser.UserName = user.Email;
                 findUser.LastNames = user.LastNames;
                 findUser.Birthday = user.Birthday;
                 findUser.DefaultEnvironment = user.DefaultEnvironment;
@@ -200,8 +205,8 @@ namespace GalvaTia.Controllers
 
                 if (currentOldRole != newRole && currentOldRole != null && newRole != null)
                 {
-                    await _userManager.RemoveFromRoleAsync(findUser, currentOldRole);
                     await _userManager.AddToRoleAsync(findUser, newRole);
+                    await _userManager.RemoveFromRoleAsync(findUser, currentOldRole);
                 }
 
                 var result = await _userManager.UpdateAsync(findUser);
@@ -232,7 +237,7 @@ namespace GalvaTia.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(ex);
+                return BadRequest(ex.Message);
             }
         }
 
@@ -364,7 +369,7 @@ namespace GalvaTia.Controllers
             catch (Exception e)
             {
                 _logger.LogError(e.Message);
-                return BadRequest(e);
+                return BadRequest(e.Message);
             }
         }
 
@@ -390,6 +395,7 @@ namespace GalvaTia.Controllers
         }
 
         [HttpGet("Switch/{id}")]
+        [Authorize]
         public async Task<ActionResult> Switch(Guid id)
         {
             var user = await _userManager.FindByIdAsync(id.ToString());
@@ -409,6 +415,7 @@ namespace GalvaTia.Controllers
         }
 
         [HttpGet("Restore/{id}")]
+        [Authorize]
         public async Task<ActionResult<GetUserResponse>> Restore(Guid id)
         {
             var user = await _userManager.FindByIdAsync(id.ToString());

@@ -109,6 +109,7 @@ namespace GalvaTia.Tests
         [Fact]
         public async Task Roles_CreateGetRenameListDelete()
         {
+            await SignIn();
             var role = new { RoleName = "Supervisor", RoleClaims = new[] { new { type = "Menu", value = "Usuarios" } }, Users = new[] { await AdminId() } };
             Assert.Equal(HttpStatusCode.OK, (await _client.PostAsJsonAsync("api/Roles", role)).StatusCode);
             var id = await RoleId("Supervisor");
@@ -139,6 +140,9 @@ namespace GalvaTia.Tests
             Assert.Equal("Linea A", user.GetProperty("lines")[0].GetString());
             Assert.Equal(new[] { id }, await UserIds("?queryString=ana@mail"));
 
+            var unknownRole = await _client.PutAsync("api/Users", Form(("UserId", id!), ("Email", "ana@mail.example"), ("PhoneNumber", "5551234"), ("Birthday", "1990-05-01"),
+                ("Names", "Ana"), ("LastNames", "Perez"), ("Role", "Nadie"), ("DefaultEnvironment", "dev"), ("Lines", "Linea A")));
+            Assert.Equal(HttpStatusCode.BadRequest, unknownRole.StatusCode);
             var put = await _client.PutAsync("api/Users", Form(("UserId", id!), ("Email", "ana@mail.example"), ("PhoneNumber", "5551234"), ("Birthday", "1990-05-01"),
                 ("Names", "Anita"), ("LastNames", "Perez"), ("Role", "Operador"), ("DefaultEnvironment", "dev"), ("Lines", "Linea A")));
             Assert.Equal(HttpStatusCode.OK, put.StatusCode);
@@ -153,7 +157,7 @@ namespace GalvaTia.Tests
         }
 
         [Fact]
-        public async Task Login_CountsFailuresLocksOnTheFifthAndRecoveryUnlocks()
+        public async Task Login_CountsFailuresLocksOnTheFifthRecoveryUnlocksNoRoleSignsInUnconfirmedGetsNoSession()
         {
             await SignIn();
             Assert.Equal(HttpStatusCode.NotFound, (await Login("nobody@mail.example", Password)).StatusCode);
@@ -167,6 +171,22 @@ namespace GalvaTia.Tests
 
             await ChangePassword(Admin, await RecoveryToken(Admin), Password);
             Assert.Equal(HttpStatusCode.OK, (await Login(Admin, Password)).StatusCode);
+
+            await PostUser("ana@mail.example", "5551234");
+            await ChangePassword("ana@mail.example", await RecoveryToken("ana@mail.example"), Password);
+            await _client.DeleteAsync($"api/Roles/{await RoleId("Operador")}");
+            var client = _factory.CreateClient();
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("api/Auth/Login", new { user = "ana@mail.example", password = Password })).StatusCode);
+
+            using (var scope = _factory.Services.CreateScope())
+            {
+                var context = scope.ServiceProvider.GetRequiredService<DataContext>();
+                context.Users.Single(x => x.Email == "ana@mail.example").EmailConfirmed = false;
+                context.SaveChanges();
+            }
+            client = _factory.CreateClient();
+            Assert.Equal("Email not confirmed", await Text(await client.PostAsJsonAsync("api/Auth/Login", new { user = "ana@mail.example", password = Password })));
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/Auth/GetMe")).StatusCode);
         }
 
         [Fact]
@@ -174,16 +194,20 @@ namespace GalvaTia.Tests
         {
             var mismatch = await _client.PostAsJsonAsync("api/Auth/ValidateEmail", new { email = Admin, confirmEmail = "other@mail.example" });
             var badToken = await ChangePassword(Admin, "not-a-token", Password);
-            var noBearer = await _client.GetAsync("api/Auth/GetMe");
+            var noBearer = new[] { "api/Auth/GetMe", "api/Roles", "api/Users", $"api/Users/{Guid.Empty}", $"api/Users/Switch/{Guid.Empty}", $"api/Users/Restore/{Guid.Empty}" };
 
             Assert.Equal(HttpStatusCode.BadRequest, mismatch.StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, badToken.StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, noBearer.StatusCode);
+            foreach (var url in noBearer)
+            {
+                Assert.Equal(HttpStatusCode.Unauthorized, (await _client.GetAsync(url)).StatusCode);
+            }
         }
 
         [Fact]
         public async Task PostRole_RejectsEmptyValuesInvalidNameAndExistingRole()
         {
+            await SignIn();
             var users = new[] { "someone" };
             var claims = new[] { new { type = "Menu", value = "Usuarios" } };
 
