@@ -137,13 +137,13 @@ namespace GalvaTia.Controllers
             }
         }
         [HttpPost("ValidateEmail")]
-        public async Task<IActionResult> ValidateEmail(ValidateEmailDto changePasswordDto)
+        public async Task<IActionResult> ValidateEmail(ValidateEmailDto validateEmailDto)
         {
-            if (changePasswordDto.email != changePasswordDto.confirmEmail)
+            if (validateEmailDto.email != validateEmailDto.confirmEmail)
             {
                 return BadRequest("User and Confirm User must be equals");
             }
-            var user = await _userManager.FindByEmailAsync(changePasswordDto.email);
+            var user = await _userManager.FindByEmailAsync(validateEmailDto.email);
             if (user == null)
             {
                 return NotFound("Invalid User");
@@ -160,10 +160,10 @@ namespace GalvaTia.Controllers
             var frontUrl = "https://frontend.example";
 
             var token = await _userManager.GeneratePasswordResetTokenAsync(user);
-            var urlDev = $"{frontUrlDev}/recover-password/?token={Uri.EscapeDataString(token)}&email={Uri.EscapeDataString(changePasswordDto.email)}";
+            var urlDev = $"{frontUrlDev}/recover-password/?token={Uri.EscapeDataString(token)}&email={Uri.EscapeDataString(validateEmailDto.email)}";
 
-            var url = $"{frontUrl}/recover-password/?token={Uri.EscapeDataString(token)}&email={Uri.EscapeDataString(changePasswordDto.email)}";
-            var recipient = changePasswordDto.email;
+            var url = $"{frontUrl}/recover-password/?token={Uri.EscapeDataString(token)}&email={Uri.EscapeDataString(validateEmailDto.email)}";
+            var recipient = validateEmailDto.email;
             var emailContent = new EmailContent("Recuperación de cuenta")
             {
                 PlainText = "Correo de recuperación",
