@@ -210,8 +210,8 @@ namespace GalvaTia.Controllers
 
                 try
                 {
-                    var resultUpddateClaim = _context.RoleClaims.Update(result);
-                    if (resultUpddateClaim is null)
+                    var resultUpdateClaim = _context.RoleClaims.Update(result);
+                    if (resultUpdateClaim is null)
                     {
                         return BadRequest("Claim not updated");
                     }

@@ -108,10 +108,9 @@ namespace GalvaTia.Controllers
                     {
                         return NotFound("Role not found");
                     }
-                    foreach (var int_key in postRoleDto.Users)
+                    foreach (var userId in postRoleDto.Users)
                     {
-                        var key = int_key.ToString();
-                        var user = await _userManager.FindByIdAsync(key);
+                        var user = await _userManager.FindByIdAsync(userId);
                         if (user == null)
                         {
                             await _roleManager.DeleteAsync(role);
@@ -140,9 +139,9 @@ namespace GalvaTia.Controllers
                         if (!claimResult.Succeeded)
                         {
                             await _roleManager.DeleteAsync(role);
-                            foreach (var u_id in postRoleDto.Users)
+                            foreach (var userId in postRoleDto.Users)
                             {
-                                await _userManager.RemoveFromRoleAsync(await _userManager.FindByIdAsync(u_id), postRoleDto.RoleName);
+                                await _userManager.RemoveFromRoleAsync(await _userManager.FindByIdAsync(userId), postRoleDto.RoleName);
                             }
                             foreach (var p_claim in postRoleDto.RoleClaims)
                             {
