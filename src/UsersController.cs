@@ -100,37 +100,37 @@ namespace GalvaTia.Controllers
         [Authorize]
         public async Task<ActionResult<User>> GetUser(string id)
         {
-            var userDTO = _context.Users.Where(x => x.Id == id).Include(x => x.Lines).FirstOrDefault();
+            var findUser = _context.Users.Where(x => x.Id == id).Include(x => x.Lines).FirstOrDefault();
 
-            if (userDTO == null)
+            if (findUser == null)
             {
                 return NotFound();
             }
 
             string image = "";
-            var nombreImagen = Path.Combine(_hostingEnvironment.ContentRootPath, "Images", userDTO.UrlImage ?? "");
+            var nombreImagen = Path.Combine(_hostingEnvironment.ContentRootPath, "Images", findUser.UrlImage ?? "");
             if (System.IO.File.Exists(nombreImagen))
             {
                 var imagenBytes = System.IO.File.ReadAllBytes(nombreImagen);
                 image = "data:image/png;base64," + Convert.ToBase64String(imagenBytes);
             }
-            var roles = await _userManager.GetRolesAsync(userDTO);
+            var roles = await _userManager.GetRolesAsync(findUser);
             GetUserResponse user = new()
             {
-                UserId = userDTO.Id!,
-                Email = userDTO.Email!,
-                Names = userDTO.Names,
-                LastNames = userDTO.LastNames,
-                PhoneNumber = userDTO.PhoneNumber!,
-                Birthday = userDTO.Birthday.ToString()!,
-                DefaultEnvironment = userDTO.DefaultEnvironment,
+                UserId = findUser.Id!,
+                Email = findUser.Email!,
+                Names = findUser.Names,
+                LastNames = findUser.LastNames,
+                PhoneNumber = findUser.PhoneNumber!,
+                Birthday = findUser.Birthday.ToString()!,
+                DefaultEnvironment = findUser.DefaultEnvironment,
                 Role = roles.FirstOrDefault() ?? "",
-                Deleted = userDTO.Deleted,
-                Active = userDTO.Active,
+                Deleted = findUser.Deleted,
+                Active = findUser.Active,
                 UrlImage = image,
-                CreatedAt = userDTO.CreatedAt.ToString()!,
-                UpdatedAt = userDTO.UpdatedAt.ToString()!,
-                Lines = userDTO.Lines.Select(x => x.Name).ToList(),
+                CreatedAt = findUser.CreatedAt,
+                UpdatedAt = findUser.UpdatedAt,
+                Lines = findUser.Lines.Select(x => x.Name).ToList(),
             };
             return Ok(user);
         }
@@ -229,8 +229,8 @@ namespace GalvaTia.Controllers
                     Deleted = findUser.Deleted,
                     Active = findUser.Active,
                     UrlImage = fileName,
-                    CreatedAt = findUser.CreatedAt.ToString()!,
-                    UpdatedAt = findUser.UpdatedAt.ToString()!,
+                    CreatedAt = findUser.CreatedAt,
+                    UpdatedAt = findUser.UpdatedAt,
                     Lines = findUser.Lines.Select(x => x.Name).ToList(),
                 };
                 return Ok(response);
@@ -255,9 +255,9 @@ namespace GalvaTia.Controllers
             }
             try
             {
-                var userFromDb = await _userManager.FindByEmailAsync(user.Email);
-                var userFromDb1 = _context.Users.Where(x => x.PhoneNumber == user.PhoneNumber).FirstOrDefault();
-                if (userFromDb1 != null || userFromDb != null)
+                var userWithEmail = await _userManager.FindByEmailAsync(user.Email);
+                var userWithPhone = _context.Users.Where(x => x.PhoneNumber == user.PhoneNumber).FirstOrDefault();
+                if (userWithPhone != null || userWithEmail != null)
                 {
                     return BadRequest("Use another mail or phone");
                 }
@@ -313,10 +313,10 @@ namespace GalvaTia.Controllers
 
                 if (result.Succeeded)
                 {
-                    var userFromDb2 = await _userManager.FindByEmailAsync(user.Email);
-                    if (userFromDb2 != null) {
-                        await _userManager.SetLockoutEnabledAsync(userFromDb2, false);
-                        await _userManager.SetLockoutEndDateAsync(userFromDb2, null);
+                    var createdUser = await _userManager.FindByEmailAsync(user.Email);
+                    if (createdUser != null) {
+                        await _userManager.SetLockoutEnabledAsync(createdUser, false);
+                        await _userManager.SetLockoutEndDateAsync(createdUser, null);
                     }
 
                     var roleExists = await _roleManager.RoleExistsAsync(user.Role);
@@ -334,31 +334,31 @@ namespace GalvaTia.Controllers
                             return BadRequest(roleResult.Errors);
                         }
                     }
-                    var result1 = await _userManager.AddToRoleAsync(userFromDb2, user.Role);
-                    if (result1.Succeeded)
+                    var addRoleResult = await _userManager.AddToRoleAsync(createdUser, user.Role);
+                    if (addRoleResult.Succeeded)
                     {
                         var response = new GetUserResponse
                         {
-                            UserId = userFromDb2.Id,
-                            Email = userFromDb2.Email ?? "",
-                            Names = userFromDb2.Names,
-                            LastNames = userFromDb2.LastNames,
-                            PhoneNumber = userFromDb2.PhoneNumber ?? "",
-                            Birthday = userFromDb2.Birthday.ToString()!,
-                            DefaultEnvironment = userFromDb2.DefaultEnvironment,
+                            UserId = createdUser.Id,
+                            Email = createdUser.Email ?? "",
+                            Names = createdUser.Names,
+                            LastNames = createdUser.LastNames,
+                            PhoneNumber = createdUser.PhoneNumber ?? "",
+                            Birthday = createdUser.Birthday.ToString()!,
+                            DefaultEnvironment = createdUser.DefaultEnvironment,
                             Role = user.Role ?? "",
-                            Deleted = userFromDb2.Deleted,
-                            Active = userFromDb2.Active,
-                            UrlImage = userFromDb2.UrlImage ?? "",
-                            CreatedAt = userFromDb2.CreatedAt.ToString()!,
-                            UpdatedAt = userFromDb2.UpdatedAt.ToString()!,
-                            Lines = userFromDb2.Lines.Select(x => x.Name).ToList(),
+                            Deleted = createdUser.Deleted,
+                            Active = createdUser.Active,
+                            UrlImage = createdUser.UrlImage ?? "",
+                            CreatedAt = createdUser.CreatedAt,
+                            UpdatedAt = createdUser.UpdatedAt,
+                            Lines = createdUser.Lines.Select(x => x.Name).ToList(),
                         };
                         return Ok(response);
                     }
                     else
                     {
-                        return BadRequest(result1.Errors);
+                        return BadRequest(addRoleResult.Errors);
                     }
                 }
                 else
@@ -445,8 +445,8 @@ namespace GalvaTia.Controllers
                     Deleted = user.Deleted,
                     Active = user.Active,
                     UrlImage = user.UrlImage ?? "",
-                    CreatedAt = user.CreatedAt.ToString()!,
-                    UpdatedAt = user.UpdatedAt.ToString()!,
+                    CreatedAt = user.CreatedAt,
+                    UpdatedAt = user.UpdatedAt,
                 };
                 return Ok(response);
             }
