@@ -47,10 +47,10 @@ namespace GalvaTia.Controllers
                 {
                     var roles = await _userManager.GetRolesAsync(user);
                     var image = "";
-                    var nombreImagen = Path.Combine(_hostingEnvironment.ContentRootPath, "Images", user.UrlImage ?? "");
-                    if (!user.UrlImage.IsNullOrEmpty() && System.IO.File.Exists(nombreImagen))
+                    var rutaImagen = Path.Combine(_hostingEnvironment.ContentRootPath, "Images", user.UrlImage ?? "");
+                    if (!user.UrlImage.IsNullOrEmpty() && System.IO.File.Exists(rutaImagen))
                     {
-                        var imagenBytes = System.IO.File.ReadAllBytes(nombreImagen);
+                        var imagenBytes = System.IO.File.ReadAllBytes(rutaImagen);
                         image = "data:image/png;base64," + Convert.ToBase64String(imagenBytes);
                         if (image.IsNullOrEmpty())
                         {
@@ -108,10 +108,10 @@ namespace GalvaTia.Controllers
             }
 
             string image = "";
-            var nombreImagen = Path.Combine(_hostingEnvironment.ContentRootPath, "Images", findUser.UrlImage ?? "");
-            if (System.IO.File.Exists(nombreImagen))
+            var rutaImagen = Path.Combine(_hostingEnvironment.ContentRootPath, "Images", findUser.UrlImage ?? "");
+            if (System.IO.File.Exists(rutaImagen))
             {
-                var imagenBytes = System.IO.File.ReadAllBytes(nombreImagen);
+                var imagenBytes = System.IO.File.ReadAllBytes(rutaImagen);
                 image = "data:image/png;base64," + Convert.ToBase64String(imagenBytes);
             }
             var roles = await _userManager.GetRolesAsync(findUser);
